@@ -1,0 +1,42 @@
+namespace DualSenseHaptics.Core
+{
+    /// <summary>
+    /// Snapshot of added devices; SteamVirtualGamepadEnv is true when that environment variable is
+    /// non-empty.
+    /// </summary>
+    public struct PadInventory
+    {
+        public bool HasDualSenseHid;
+
+        public bool HasXInput;
+
+        public bool HasAnyGamepad;
+
+        public bool SteamVirtualGamepadEnv;
+    }
+
+    public enum PadChoiceKind
+    {
+        None = 0,
+
+        /// <summary>
+        /// Keep means the current backend stays as it is.
+        /// </summary>
+        Keep = 1,
+
+        Hid = 2,
+
+        Fallback = 3,
+    }
+
+    public interface IPadFacts<in T> where T : class
+    {
+        bool IsDualSense(T device);
+
+        bool IsXInput(T device);
+
+        bool Present(T device);
+
+        bool HidUsable(T device);
+    }
+}

@@ -1,0 +1,21 @@
+using DualSenseHaptics.Core.Imu;
+using UnityEngine;
+using UnityEngine.InputSystem.DualShock;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.InputSystem.Utilities;
+using UnityEngine.InputSystem.XInput;
+
+namespace DualSenseHaptics.Core
+{
+    /// <summary>
+    /// Unknown means raw HID output cannot be used.
+    /// </summary>
+    public enum DsTransport
+    {
+        Unknown = 0,
+
+        Usb = 1,
+
+        Bluetooth = 2,
+    }
+}
