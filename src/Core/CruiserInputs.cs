@@ -2,18 +2,6 @@ using System;
 
 namespace DualSenseHaptics.Core;
 
-/// <summary>Cruiser gear.</summary>
-public enum CruiserGear
-{
-    /// <summary>
-    /// Park is 0, so a default CruiserInputs is in park and inactive.
-    /// </summary>
-    Park = 0,
-    Drive,
-    Reverse,
-    Fourth,
-}
-
 /// <summary>
 /// One cruiser frame, captured on the main thread and decided on in
 /// <see cref="CruiserTriggerProfile"/>. Plain data, no Unity types, so the

@@ -15,20 +15,6 @@ namespace DualSenseHaptics.Core
         public bool SteamVirtualGamepadEnv;
     }
 
-    public enum PadChoiceKind
-    {
-        None = 0,
-
-        /// <summary>
-        /// Keep means the current backend stays as it is.
-        /// </summary>
-        Keep = 1,
-
-        Hid = 2,
-
-        Fallback = 3,
-    }
-
     public interface IPadFacts<in T> where T : class
     {
         bool IsDualSense(T device);

@@ -129,7 +129,7 @@ public sealed class HapticsEngine
     /// </summary>
     public bool FireDamage(int damage, bool fallDamage)
     {
-        var e = fallDamage ? HapticEvent.FallDamageBand : HapticEvent.PlayerHitBand;
+        var e = fallDamage ? HapticEvent.FallDamage : HapticEvent.Damage;
         if (damage <= 0 || !Accepts(e))
         {
             return false;
@@ -275,7 +275,7 @@ public sealed class HapticsEngine
         // --- player LED (the 5-bit bar on the touchpad) -----------------------------------------
         // Taken over the first time the game asks for it while the setting is on, and kept from
         // then on; lit only while the setting is on and the game asks for it.
-        if (g.GyroLed != GyroLedRequest.Leave && s.GyroLedIndicator)
+        if (g.GyroLed != GyroLedRequest.NotControlled && s.GyroLedIndicator)
         {
             // Once owned, the player LEDs stay controlled even if the setting is later turned off,
             // so they are driven to 0 rather than left lit.

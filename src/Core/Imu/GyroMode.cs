@@ -12,6 +12,10 @@ public enum GyroMode
     HoldToDisable,
     Toggle,
     Always,
+    /// <summary>
+    /// Gyro aim switched off.
+    /// </summary>
+    Off,
 }
 
 /// <summary>
