@@ -264,6 +264,10 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
+        public ConfigEntryBase this[string section, string key] =>
+            _entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key)
+            ?? throw new KeyNotFoundException("[" + section + "] " + key);
+
         public bool SaveOnConfigSet { get; set; } = true;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;

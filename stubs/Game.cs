@@ -169,6 +169,9 @@ public class SoundManager : MonoBehaviour
 
     private void Awake() => Instance = this;
 
+    /// <summary>The ringing ears wear off with time.</summary>
+    private void Update() => earsRingingTimer = Math.Max(0f, earsRingingTimer - Time.unscaledDeltaTime);
+
     private void OnDestroy()
     {
         if (Instance == this) Instance = null;
