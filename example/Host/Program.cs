@@ -15,9 +15,7 @@ var host = new Host();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-    int hash = line.IndexOf('#');
-    var words = Regex.Matches(hash >= 0 ? line.Substring(0, hash) : line, "\"([^\"]*)\"|(\\S+)")
-        .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+    var words = Host.Words(line);
     if (words.Length == 0) continue;
     try
     {
@@ -53,6 +51,14 @@ internal sealed class Host
         settings.playerInput.actions = new InputActionAsset();
         settings.playerInput.actions.AddActionMap(movement);
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+    }
+
+    /// <summary>A command line's words: "quoted text" is one word, # starts a comment.</summary>
+    public static string[] Words(string line)
+    {
+        int hash = line.IndexOf('#');
+        return Regex.Matches(hash >= 0 ? line.Substring(0, hash) : line, "\"([^\"]*)\"|(\\S+)")
+            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
     }
 
     public bool Run(string[] w)
