@@ -199,7 +199,9 @@ namespace BepInEx.Configuration
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
             {
-                // An unreadable value keeps the current one, as BepInEx does.
+                // An unreadable value keeps the current one, with a warning, as BepInEx does.
+                Console.WriteLine("[Warning:BepInEx] Config value of setting \"" + Definition.Section + "." + Definition.Key
+                                  + "\" could not be parsed and will be ignored: " + text);
             }
         }
     }

@@ -70,6 +70,7 @@ public class JetpackItem : GrabbableObject
         if (!jetpackBroken) jetpackActivated = true;
     }
 
+    /// <summary>Stand-in member: the holder lets go of the controls.</summary>
     public void DeactivateJetpack() => jetpackActivated = false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
