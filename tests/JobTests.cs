@@ -134,6 +134,33 @@ public sealed class JobTests
         _f.Do("set Gyro Mode Always\nframes 90");
         Assert.True(Player.LastLook.x > 0f);
         Assert.Equal(0f, Player.LastLook.y);
+
+        _f.Do("set Gyro Mode Toggle\nframes 1");
+        Player.LastLook = default;
+        _f.Do("frames 5");
+        Assert.Equal(default, Player.LastLook);
+        _f.Do("press <DualSenseGamepadHID>/touchpadButton\nframes 1\nrelease <DualSenseGamepadHID>/touchpadButton\nframes 5");
+        Assert.True(Player.LastLook.x > 0f);
+    }
+
+    [Fact]
+    public void Gyro_ButtonsComeFromInputUtilsWhenItIsLoaded()
+    {
+        var cfg = new Gyro.GyroConfig(new BepInEx.Configuration.ConfigFile(Path.Combine(BepInEx.Paths.ConfigPath, "buttons.cfg"), false));
+        Assert.IsType<Gyro.OwnGyroButtons>(Gyro.GyroButtonsFactory.Create(cfg));
+        BepInEx.Bootstrap.Chainloader.PluginInfos[Gyro.GyroButtonsFactory.InputUtilsGuid] = new BepInEx.PluginInfo();
+        try
+        {
+            var buttons = Gyro.GyroButtonsFactory.Create(cfg);
+            Assert.IsType<Gyro.InputUtilsGyroButtons>(buttons);
+            InputSystem.Press(Gyro.GyroConfig.DefaultButtonPath);
+            Assert.True(buttons.GyroHeld);
+        }
+        finally
+        {
+            InputSystem.Release(Gyro.GyroConfig.DefaultButtonPath);
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Gyro.GyroButtonsFactory.InputUtilsGuid);
+        }
     }
 
     [Fact]
