@@ -12,17 +12,7 @@ using UnityEngine.InputSystem;
 public enum CauseOfDeath
 {
     Unknown,
-    Bludgeoning,
     Gravity,
-    Blast,
-    Strangulation,
-    Suffocation,
-    Mauling,
-    Gunshots,
-    Crushing,
-    Drowning,
-    Abandoned,
-    Electrocution,
 }
 
 public enum ScreenShakeType

@@ -13,11 +13,6 @@ namespace UnityEngine.InputSystem.Utilities
     {
         private readonly int m_Code;
 
-        public FourCC(int code)
-        {
-            m_Code = code;
-        }
-
         public FourCC(char a, char b = ' ', char c = ' ', char d = ' ')
         {
             m_Code = (a << 24) | (b << 16) | (c << 8) | d;
@@ -28,9 +23,6 @@ namespace UnityEngine.InputSystem.Utilities
         public override int GetHashCode() => m_Code;
         public static bool operator ==(FourCC a, FourCC b) => a.m_Code == b.m_Code;
         public static bool operator !=(FourCC a, FourCC b) => a.m_Code != b.m_Code;
-
-        public override string ToString() =>
-            new string(new[] { (char)(m_Code >> 24), (char)((m_Code >> 16) & 0xFF), (char)((m_Code >> 8) & 0xFF), (char)(m_Code & 0xFF) });
     }
 }
 
@@ -105,15 +97,12 @@ namespace UnityEngine.InputSystem
         Reconnected,
         Enabled,
         Disabled,
-        UsageChanged,
-        ConfigurationChanged,
     }
 
     public enum InputActionType
     {
         Value,
         Button,
-        PassThrough,
     }
 
     public struct InputDeviceDescription
@@ -209,8 +198,6 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputActionMap> _maps = new List<InputActionMap>();
 
-        public IReadOnlyList<InputActionMap> actionMaps => _maps;
-
         public void AddActionMap(InputActionMap map) => _maps.Add(map);
 
         public InputAction FindAction(string actionNameOrId) =>
@@ -235,13 +222,10 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
             this.name = name;
-            this.type = type;
             if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { path = binding });
         }
 
         public string name { get; }
-
-        public InputActionType type { get; }
 
         public InputActionMap actionMap { get; internal set; }
 

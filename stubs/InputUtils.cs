@@ -10,10 +10,7 @@ namespace LethalCompanyInputUtils.Api
     {
         public InputActionAttribute(string kbmPath)
         {
-            KbmPath = kbmPath;
         }
-
-        public string KbmPath { get; }
 
         public string Name { get; set; }
 

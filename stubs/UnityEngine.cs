@@ -68,12 +68,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -202,8 +197,6 @@ namespace UnityEngine.SceneManagement
         private static Scene _active = new Scene { name = "InitSceneLaunchOptions" };
 
         public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static Scene GetActiveScene() => _active;
 
         /// <summary>Loads a scene at once: the active scene changes and the event is raised.</summary>
         public static void LoadScene(string sceneName)
