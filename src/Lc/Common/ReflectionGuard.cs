@@ -10,13 +10,13 @@ namespace Lc.Common
     internal static class ReflectionGuard
     {
         private static readonly object Gate = new object();
-        private static readonly Dictionary<string, string> Disabled = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static readonly HashSet<string> Disabled = new HashSet<string>(StringComparer.Ordinal);
 
         internal static bool IsEnabled(string key)
         {
             lock (Gate)
             {
-                return !Disabled.ContainsKey(key);
+                return !Disabled.Contains(key);
             }
         }
 
@@ -25,8 +25,7 @@ namespace Lc.Common
         {
             lock (Gate)
             {
-                if (Disabled.ContainsKey(key)) return;
-                Disabled[key] = reason;
+                if (!Disabled.Add(key)) return;
             }
             Log.Warn("[DualSenseHaptics] " + key + " disabled: " + reason);
         }
