@@ -53,12 +53,11 @@ internal sealed class Host
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
     }
 
-    /// <summary>A command line's words: "quoted text" is one word, # starts a comment.</summary>
+    /// <summary>A command line's words: "quoted text" is one word, # outside a quoted word starts a comment.</summary>
     public static string[] Words(string line)
     {
-        int hash = line.IndexOf('#');
-        return Regex.Matches(hash >= 0 ? line.Substring(0, hash) : line, "\"([^\"]*)\"|(\\S+)")
-            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+        return Regex.Matches(line, "\"([^\"]*)\"|#|[^\\s#]+").TakeWhile(m => m.Value != "#")
+            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
     }
 
     public bool Run(string[] w)
