@@ -69,7 +69,9 @@ internal static class ImmersionReader
         }
         else
         {
+            g.HeartbeatTimer = 0f;
             g.HeartbeatPlaying = false;
+            g.HeartbeatVolume = 0f;
             g.EarsRingingTimer = 0f;
         }
         // round and p are dereferenced without checks; the caller must pass live instances.
