@@ -29,13 +29,14 @@ internal static class ImuTap
 
     /// <summary>
     /// Called for every DualSense report from the two prefixes. Skips non-HID state
-    /// events early (this runs on the game thread).
+    /// events early (this runs on the game thread). No-op while the onEvent fallback is used,
+    /// which already sees every report.
     /// </summary>
     internal static unsafe void CaptureRaw(InputDevice device, InputEventPtr eventPtr)
     {
         // Gates sit outside the try so rejecting another device or an idle state costs no
         // exception setup.
-        if (_disabled || !GyroState.Capturing || !ReferenceEquals(device, GyroState.Device))
+        if (_disabled || ImuPatches.UsingOnEventFallback || !GyroState.Capturing || !ReferenceEquals(device, GyroState.Device))
         {
             return;
         }
