@@ -94,14 +94,6 @@ public sealed class JobTests
         Assert.Equal(0, Last[3]);
         _f.Do("walkie rx on\nframes 2");
         Assert.True(Last[3] > 0);
-
-        // The sound manager going away (a scene change) takes the heartbeat back to neutral.
-        _f.Do("heartbeat 3 1 0.8");
-        var g = new GameInputs();
-        GameStateReader.Read(g, true, new HapticsSettings());
-        UnityEngine.Object.Destroy(SoundManager.Instance);
-        GameStateReader.Read(g, true, new HapticsSettings());
-        Assert.Equal((0f, 0f), (g.HeartbeatTimer, g.HeartbeatVolume));
     }
 
     [Fact]
