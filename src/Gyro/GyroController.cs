@@ -55,7 +55,7 @@ internal sealed class GyroController
         this._buttons = GyroButtonsFactory.Create(cfg);
 
         this.ApplyConfig();
-        global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: Mode=" + cfg.Mode.Value + ", binds from " + this._buttons.Source);
+        Log.Info("[DualSenseHaptics] gyro: Mode=" + cfg.Mode.Value + ", binds from " + this._buttons.Source);
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ internal sealed class GyroController
             if (!this._loggedUnavailable)
             {
                 this._loggedUnavailable = true;
-                global::Lc.Common.Log.Info("[DualSenseHaptics] gyro unavailable: no DualSenseGamepadHID (Steam Input?). Steam's own gyro works with Steam Input on.");
+                Log.Info("[DualSenseHaptics] gyro unavailable: no DualSenseGamepadHID (Steam Input?). Steam's own gyro works with Steam Input on.");
             }
             return GyroLedRequest.NotControlled;
         }
@@ -145,7 +145,7 @@ internal sealed class GyroController
         if (!hook && !this._loggedHookMissing)
         {
             this._loggedHookMissing = true;
-            global::Lc.Common.Log.Warn("[DualSenseHaptics] gyro: the look hook is not installed ([Gyro] PatchLookInput = false, or the anchor check failed); gyro reads the pad but cannot turn the camera");
+            Log.Warn("[DualSenseHaptics] gyro: the look hook is not installed ([Gyro] PatchLookInput = false, or the anchor check failed); gyro reads the pad but cannot turn the camera");
         }
 
         // The LED follows active, which ignores focus, game and menu state, so it stays lit in
@@ -243,7 +243,7 @@ internal sealed class GyroController
             GyroState.Transport = transport.Transport == DsTransport.Bluetooth
                 ? ImuTransport.Bluetooth
                 : (transport.Transport == DsTransport.Usb ? ImuTransport.Usb : ImuTransport.None);
-            global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: reading '" + selected.displayName + "' ("
+            Log.Info("[DualSenseHaptics] gyro: reading '" + selected.displayName + "' ("
                 + GyroState.Transport + ")" + (ImuPatches.UsingOnEventFallback ? " via the onEvent fallback" : ""));
         }
     }
@@ -255,7 +255,7 @@ internal sealed class GyroController
         GyroState.Pipeline.Calibrator.Request();
         this._calibrationDeadline = now + CalibrationTimeoutSeconds;
         Tip("Gyro calibration", "Put the controller down on a flat surface for 2 seconds.");
-        global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: calibration requested (waiting for the pad to lie still)");
+        Log.Info("[DualSenseHaptics] gyro: calibration requested (waiting for the pad to lie still)");
     }
 
     private void HandleCalibration(HapticsEngine engine, float now)
@@ -268,7 +268,7 @@ internal sealed class GyroController
             var wasRequested = this._calibrationDeadline >= 0f;
             this._calibrationDeadline = -1f;
 
-            global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: calibrated" + (wasRequested ? " (requested)" : "")
+            Log.Info("[DualSenseHaptics] gyro: calibrated" + (wasRequested ? " (requested)" : "")
                 + " bias=(" + F(calibrator.BiasX) + "," + F(calibrator.BiasY) + "," + F(calibrator.BiasZ) + ")");
 
             if (wasRequested)
@@ -302,7 +302,7 @@ internal sealed class GyroController
         if (!silent)
         {
             Tip("Gyro calibration failed", "The controller was not still. Put it down on a table and try again.");
-            global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: calibration timed out (the pad never lay still for 1 s)");
+            Log.Info("[DualSenseHaptics] gyro: calibration timed out (the pad never lay still for 1 s)");
         }
     }
 
@@ -328,18 +328,18 @@ internal sealed class GyroController
         switch (status)
         {
             case ImuStatus.NoMotion:
-                global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: transport=" + tch + " imu=none ("
+                Log.Info("[DualSenseHaptics] gyro: transport=" + tch + " imu=none ("
                     + (pipeline.MinimalReports > 0 ? "10-byte reports" : "no motion data")
                     + "; over Bluetooth motion data starts after the first haptics report)");
                 break;
             case ImuStatus.Ok:
-                global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: transport=" + tch + " imu=ok rate≈"
+                Log.Info("[DualSenseHaptics] gyro: transport=" + tch + " imu=ok rate≈"
                     + pipeline.RateHz.ToString("0", CultureInfo.InvariantCulture) + "Hz bias=("
                     + F(pipeline.Calibrator.BiasX) + "," + F(pipeline.Calibrator.BiasY) + "," + F(pipeline.Calibrator.BiasZ) + ")"
                     + (pipeline.Calibrator.HasBias ? "" : " (not calibrated yet: put the pad down for a second)"));
                 break;
             case ImuStatus.LayoutMismatch:
-                global::Lc.Common.Log.Warn("[DualSenseHaptics] gyro: layout mismatch (gravity in the gyro bytes); gyro OFF for this device. Please report: " + pipeline);
+                Log.Warn("[DualSenseHaptics] gyro: layout mismatch (gravity in the gyro bytes); gyro OFF for this device. Please report: " + pipeline);
                 break;
             default:
                 break;

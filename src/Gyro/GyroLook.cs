@@ -73,7 +73,7 @@ public static class GyroLook
             _failures++;
             if (_failures == 1)
             {
-                global::Lc.Common.Log.Error("[DualSenseHaptics] [" + Key + "] threw (look input unchanged): " + e);
+                Log.Error("[DualSenseHaptics] [" + Key + "] threw (look input unchanged): " + e);
             }
             // After 25 failures the kill switch and Live both go off; GyroController later reads
             // the switch off and logs the missing hook.

@@ -46,23 +46,23 @@ internal static class GyroLookPatch
             {
                 GyroState.LookHookInstalled = false;
                 // The once-key includes the match count, so each distinct wrong count warns once.
-                global::Lc.Common.Log.WarnOnce("gyro.anchor." + matches,
+                Log.WarnOnce("gyro.anchor." + matches,
                     "[DualSenseHaptics] gyro: expected exactly 1 InputAction.ReadValue<Vector2> in PlayerLookInput, found "
                     + matches + "; look hook NOT installed, gyro aim off");
                 return original;
             }
 
             GyroState.LookHookInstalled = true;
-            if (global::Lc.Common.Log.MarkOnce("gyro.anchor.ok"))
+            if (Log.MarkOnce("gyro.anchor.ok"))
             {
-                global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: look hook installed (1 match)");
+                Log.Info("[DualSenseHaptics] gyro: look hook installed (1 match)");
             }
             return list;
         }
         catch (Exception e)
         {
             GyroState.LookHookInstalled = false;
-            global::Lc.Common.Log.Error("[DualSenseHaptics] gyro: look transpiler failed, original IL kept: " + e);
+            Log.Error("[DualSenseHaptics] gyro: look transpiler failed, original IL kept: " + e);
             return original;
         }
     }

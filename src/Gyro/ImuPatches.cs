@@ -43,7 +43,7 @@ internal static class ImuPatches
         // ImuTap.OnEvent passes nothing while UsingOnEventFallback is false.
         if (PreProcessPatched && MergeForwardPatched)
         {
-            global::Lc.Common.Log.Info("[DualSenseHaptics] gyro: IMU tap installed (DualSenseGamepadHID MergeForward + PreProcessEvent prefixes)");
+            Log.Info("[DualSenseHaptics] gyro: IMU tap installed (DualSenseGamepadHID MergeForward + PreProcessEvent prefixes)");
             return;
         }
 
@@ -52,13 +52,13 @@ internal static class ImuPatches
             // The onEvent fallback is added only when a prefix is missing.
             InputSystem.onEvent += ImuTap.OnEvent;
             UsingOnEventFallback = true;
-            global::Lc.Common.Log.Warn("[DualSenseHaptics] gyro: IMU tap prefixes incomplete (PreProcessEvent="
+            Log.Warn("[DualSenseHaptics] gyro: IMU tap prefixes incomplete (PreProcessEvent="
                 + PreProcessPatched + ", MergeForward=" + MergeForwardPatched
                 + "); using the InputSystem.onEvent fallback (fewer samples, aim still works)");
         }
         catch (Exception e)
         {
-            global::Lc.Common.Log.Error("[DualSenseHaptics] gyro: no IMU source at all (onEvent subscription failed): " + e);
+            Log.Error("[DualSenseHaptics] gyro: no IMU source at all (onEvent subscription failed): " + e);
         }
     }
 
@@ -81,7 +81,7 @@ internal static class ImuPatches
         {
             return matches[0];
         }
-        global::Lc.Common.Log.Warn("[DualSenseHaptics] gyro: expected exactly one DualSenseGamepadHID method ending in '"
+        Log.Warn("[DualSenseHaptics] gyro: expected exactly one DualSenseGamepadHID method ending in '"
             + suffix + "', found " + matches.Count + " (Input System changed?)");
         return null;
     }
@@ -107,7 +107,7 @@ internal static class ImuPatches
         }
         catch (Exception e)
         {
-            global::Lc.Common.Log.Warn("[DualSenseHaptics] gyro: patching DualSenseGamepadHID" + suffix + " failed: " + e.Message);
+            Log.Warn("[DualSenseHaptics] gyro: patching DualSenseGamepadHID" + suffix + " failed: " + e.Message);
             return false;
         }
     }

@@ -109,7 +109,7 @@ internal static class ImuTap
         _failures++;
         if (_failures == 1)
         {
-            global::Lc.Common.Log.Error("[DualSenseHaptics] [" + Key + "] threw (the game is unaffected): " + e);
+            Log.Error("[DualSenseHaptics] [" + Key + "] threw (the game is unaffected): " + e);
         }
         // Disabling after 25 failures is permanent for the session and shared by the prefixes and
         // the onEvent fallback.
