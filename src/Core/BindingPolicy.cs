@@ -68,38 +68,38 @@ namespace DualSenseHaptics.Core
         {
             // Default when nothing is known: gas on Right, brake on Left. A known brake on Right
             // pushes gas to Left.
-            TriggerSide side = bindings?.Gas
+            TriggerSide gasSide = bindings?.Gas
                 ?? (bindings?.Brake == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right);
-            TriggerSide other = bindings?.Brake
-                ?? (side == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right);
+            TriggerSide brakeSide = bindings?.Brake
+                ?? (gasSide == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right);
             // Both pedals bound to the same trigger still yield two distinct sides, with brake
             // moved to the other trigger.
-            if (side == other)
-                other = side == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right;
+            if (gasSide == brakeSide)
+                brakeSide = gasSide == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right;
 
             switch (mode)
             {
                 // On and Off ignore whether BVC is loaded and what the bindings are. Only the
                 // sides come from the bindings.
                 case CruiserTriggerMode.On:
-                    return new CruiserTriggerDecision(true, side, other, "config: On");
+                    return new CruiserTriggerDecision(true, gasSide, brakeSide, "config: On");
                 case CruiserTriggerMode.Off:
-                    return new CruiserTriggerDecision(false, side, other, "config: Off");
+                    return new CruiserTriggerDecision(false, gasSide, brakeSide, "config: Off");
             }
             // Auto.
             if (!bvcLoaded)
-                return new CruiserTriggerDecision(false, side, other,
+                return new CruiserTriggerDecision(false, gasSide, brakeSide,
                     "Auto: BetterVehicleControls not loaded (vanilla gas/brake are on the left stick)");
             // Unreadable bindings count as On, since BVC's defaults put the pedals on the
             // triggers.
             if (bindings == null || !bindings.Value.Found)
-                return new CruiserTriggerDecision(true, side, other,
+                return new CruiserTriggerDecision(true, gasSide, brakeSide,
                     "Auto: BetterVehicleControls loaded, its bindings could not be read; assuming triggers");
             // Found but neither pedal is on a trigger, for example Not-Bound or a stick or
             // keyboard path, so the triggers stay off.
             if (!bindings.Value.AnyOnTrigger)
-                return new CruiserTriggerDecision(false, side, other, "Auto: " + bindings.Value);
-            return new CruiserTriggerDecision(true, side, other, "Auto: " + bindings.Value);
+                return new CruiserTriggerDecision(false, gasSide, brakeSide, "Auto: " + bindings.Value);
+            return new CruiserTriggerDecision(true, gasSide, brakeSide, "Auto: " + bindings.Value);
         }
 
         /// <summary>

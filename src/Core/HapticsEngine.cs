@@ -373,21 +373,21 @@ public sealed class HapticsEngine
         _cruiser.Reset();
 
         // The trigger not assigned to the held item is released.
-        var mask = s.UseItemSide;
+        var itemSide = s.UseItemSide;
         // Any side value other than Right counts as Left for the item trigger.
-        var other = mask == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right;
+        var other = itemSide == TriggerSide.Right ? TriggerSide.Left : TriggerSide.Right;
         TriggerProfiles.Off(Block(other));
 
         switch (g.HeldItem)
         {
             case HeldItemKind.Jetpack when s.JetpackTrigger:
-                TriggerProfiles.Jetpack(Block(mask), g.Jetpack, strength);
+                TriggerProfiles.Jetpack(Block(itemSide), g.Jetpack, strength);
                 break;
             case HeldItemKind.Melee when s.MeleeTrigger:
-                TriggerProfiles.Melee(Block(mask), strength);
+                TriggerProfiles.Melee(Block(itemSide), strength);
                 break;
             default:
-                TriggerProfiles.Off(Block(mask));
+                TriggerProfiles.Off(Block(itemSide));
                 break;
         }
     }

@@ -122,9 +122,9 @@ internal sealed class GyroController
 
         // A held button counts only while the game window has focus, so alt-tabbing with the bind
         // down does not change the mode.
-        var held = this._mode.Update(this._buttons.GyroHeld && inputs.Focused);
+        var toggled = this._mode.Update(this._buttons.GyroHeld && inputs.Focused);
         // The mode machine's return value is treated as the moment to play the toggle tick.
-        if (held && this._cfg.ToggleRumbleTick.Value)
+        if (toggled && this._cfg.ToggleRumbleTick.Value)
         {
             engine.Fire(HapticEvent.GyroToggle);
         }
@@ -323,17 +323,17 @@ internal sealed class GyroController
         // The pipeline's own transport wins once reports identify it; the capability-based guess
         // fills in before that.
         var transport = pipeline.Transport != ImuTransport.None ? pipeline.Transport : GyroState.Transport;
-        var tch = transport == ImuTransport.Bluetooth ? "BT" : (transport == ImuTransport.Usb ? "USB" : "?");
+        var transportLabel = transport == ImuTransport.Bluetooth ? "BT" : (transport == ImuTransport.Usb ? "USB" : "?");
 
         switch (status)
         {
             case ImuStatus.NoMotion:
-                Log.Info("[DualSenseHaptics] gyro: transport=" + tch + " imu=none ("
+                Log.Info("[DualSenseHaptics] gyro: transport=" + transportLabel + " imu=none ("
                     + (pipeline.MinimalReports > 0 ? "10-byte reports" : "no motion data")
                     + "; over Bluetooth motion data starts after the first haptics report)");
                 break;
             case ImuStatus.Ok:
-                Log.Info("[DualSenseHaptics] gyro: transport=" + tch + " imu=ok rate≈"
+                Log.Info("[DualSenseHaptics] gyro: transport=" + transportLabel + " imu=ok rate≈"
                     + pipeline.RateHz.ToString("0", CultureInfo.InvariantCulture) + "Hz bias=("
                     + F(pipeline.Calibrator.BiasX) + "," + F(pipeline.Calibrator.BiasY) + "," + F(pipeline.Calibrator.BiasZ) + ")"
                     + (pipeline.Calibrator.HasBias ? "" : " (not calibrated yet: put the pad down for a second)"));

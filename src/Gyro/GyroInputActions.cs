@@ -30,11 +30,11 @@ internal static class GyroInputUtilsBridge
 /// </summary>
 internal sealed class InputUtilsGyroButtons : IGyroButtons
 {
-    private readonly GyroInputActions _a;
+    private readonly GyroInputActions _actions;
 
     internal InputUtilsGyroButtons(GyroInputActions actions)
     {
-        this._a = actions;
+        this._actions = actions;
     }
 
     public string Source
@@ -45,14 +45,14 @@ internal sealed class InputUtilsGyroButtons : IGyroButtons
     public bool GyroHeld
     {
         // Actions can be null before InputUtils fills them in, so a null action reads as released.
-        get { return this._a.Gyro != null && this._a.Gyro.IsPressed(); }
+        get { return this._actions.Gyro != null && this._actions.Gyro.IsPressed(); }
     }
 
     public bool CalibratePressed
     {
         // Edge triggered: one press starts one calibration, and holding the button does not
         // restart the timeout each frame.
-        get { return this._a.Calibrate != null && this._a.Calibrate.WasPressedThisFrame(); }
+        get { return this._actions.Calibrate != null && this._actions.Calibrate.WasPressedThisFrame(); }
     }
 
     public void Refresh(GyroConfig cfg)

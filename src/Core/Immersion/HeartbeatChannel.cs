@@ -115,7 +115,7 @@ namespace DualSenseHaptics.Core.Immersion
             else
                 Active = BeatSource.None;
 
-            bool his;
+            bool due;
             float strength;
 
             switch (Active)
@@ -127,13 +127,13 @@ namespace DualSenseHaptics.Core.Immersion
                         // start fresh if haunt takes over later.
                         _clock = BeatSource.None;
                         _next = float.NaN;
-                        his = vanilla;
+                        due = vanilla;
                         strength = Math.Max(Detector.Strength, haunt);
                     }
                     else
                     {
                         // Volume 0.5 gives a 0.8 s period.
-                        his = Clock(BeatSource.Fear, ImmersionMath.Lerp(HauntPeriodSlow, HauntPeriodFast, haunt));
+                        due = Clock(BeatSource.Fear, ImmersionMath.Lerp(HauntPeriodSlow, HauntPeriodFast, haunt));
                         strength = haunt;
                     }
 
@@ -142,14 +142,14 @@ namespace DualSenseHaptics.Core.Immersion
                     break;
 
                 case BeatSource.Critical:
-                    his = Clock(BeatSource.Critical, CriticalPeriod);
+                    due = Clock(BeatSource.Critical, CriticalPeriod);
                     strength = 1f;
                     break;
 
                 case BeatSource.Insanity:
                     // Insanity 0.8 gives k = 0.5, for a 1.05 s period and 0.16 strength.
                     var k = (g.Insanity01 - InsanityThreshold) / (1f - InsanityThreshold);
-                    his = Clock(BeatSource.Insanity, ImmersionMath.Lerp(InsanityPeriodSlow, InsanityPeriodFast, k));
+                    due = Clock(BeatSource.Insanity, ImmersionMath.Lerp(InsanityPeriodSlow, InsanityPeriodFast, k));
                     strength = ImmersionMath.Lerp(InsanityStrengthMin, InsanityStrengthMax, k);
                     break;
 
@@ -161,7 +161,7 @@ namespace DualSenseHaptics.Core.Immersion
 
             // The gap check comes after the source is chosen, so switching sources cannot
             // double-beat within 0.3 s.
-            if (!his || _time - _lastBeat < MinGap) return false;
+            if (!due || _time - _lastBeat < MinGap) return false;
             _lastBeat = _time;
             beat = new Beat(Active, strength);
             return true;
