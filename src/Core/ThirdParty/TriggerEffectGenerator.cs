@@ -14,7 +14,7 @@ public static class TriggerEffectGenerator
 	/// </summary>
 	public static bool Off(byte[] destinationArray, int destinationIndex)
 	{
-		destinationArray[destinationIndex] = 5;
+		destinationArray[destinationIndex] = (byte)TriggerEffectType.Off;
 		destinationArray[destinationIndex + 1] = 0;
 		destinationArray[destinationIndex + 2] = 0;
 		destinationArray[destinationIndex + 3] = 0;
@@ -43,25 +43,25 @@ public static class TriggerEffectGenerator
 		if (strength > 0)
 		{
 			// Strengths 1..8 are stored as 3-bit values 0..7.
-			byte b = (byte)((strength - 1) & 7);
-			uint num = 0u;
-			ushort num2 = 0;
+			byte zoneStrength = (byte)((strength - 1) & 7);
+			uint zoneStrengths = 0u;
+			ushort activeZones = 0;
 			// Zones position..9 all get the same 3-bit value at bits 3i..3i+2, 30 bits in all. For
 			// example, position 5 sets mask 0x3E0.
 			for (int i = position; i < 10; i++)
 			{
-				num |= (uint)(b << 3 * i);
-				num2 |= (ushort)(1 << i);
+				zoneStrengths |= (uint)(zoneStrength << 3 * i);
+				activeZones |= (ushort)(1 << i);
 			}
 			// The mode byte comes first, then the zone mask and packed strengths, each
 			// little-endian, then zero padding.
-			destinationArray[destinationIndex] = 33;
-			destinationArray[destinationIndex + 1] = (byte)(num2 & 0xFF);
-			destinationArray[destinationIndex + 2] = (byte)((num2 >> 8) & 0xFF);
-			destinationArray[destinationIndex + 3] = (byte)(num & 0xFF);
-			destinationArray[destinationIndex + 4] = (byte)((num >> 8) & 0xFF);
-			destinationArray[destinationIndex + 5] = (byte)((num >> 16) & 0xFF);
-			destinationArray[destinationIndex + 6] = (byte)((num >> 24) & 0xFF);
+			destinationArray[destinationIndex] = (byte)TriggerEffectType.Feedback;
+			destinationArray[destinationIndex + 1] = (byte)(activeZones & 0xFF);
+			destinationArray[destinationIndex + 2] = (byte)((activeZones >> 8) & 0xFF);
+			destinationArray[destinationIndex + 3] = (byte)(zoneStrengths & 0xFF);
+			destinationArray[destinationIndex + 4] = (byte)((zoneStrengths >> 8) & 0xFF);
+			destinationArray[destinationIndex + 5] = (byte)((zoneStrengths >> 16) & 0xFF);
+			destinationArray[destinationIndex + 6] = (byte)((zoneStrengths >> 24) & 0xFF);
 			destinationArray[destinationIndex + 7] = 0;
 			destinationArray[destinationIndex + 8] = 0;
 			destinationArray[destinationIndex + 9] = 0;
@@ -94,10 +94,10 @@ public static class TriggerEffectGenerator
 		if (strength > 0)
 		{
 			// Only the start and end bits are set. For example, 2 and 6 give 0x44.
-			ushort num = (ushort)((1 << (int)startPosition) | (1 << (int)endPosition));
-			destinationArray[destinationIndex] = 37;
-			destinationArray[destinationIndex + 1] = (byte)(num & 0xFF);
-			destinationArray[destinationIndex + 2] = (byte)((num >> 8) & 0xFF);
+			ushort activeZones = (ushort)((1 << startPosition) | (1 << endPosition));
+			destinationArray[destinationIndex] = (byte)TriggerEffectType.Weapon;
+			destinationArray[destinationIndex + 1] = (byte)(activeZones & 0xFF);
+			destinationArray[destinationIndex + 2] = (byte)((activeZones >> 8) & 0xFF);
 			destinationArray[destinationIndex + 3] = (byte)(strength - 1);
 			destinationArray[destinationIndex + 4] = 0;
 			destinationArray[destinationIndex + 5] = 0;
@@ -125,21 +125,21 @@ public static class TriggerEffectGenerator
 		// A zero amplitude or a zero frequency writes Off and returns true.
 		if (amplitude > 0 && frequency > 0)
 		{
-			byte b = (byte)((amplitude - 1) & 7);
-			uint num = 0u;
-			ushort num2 = 0;
+			byte zoneStrength = (byte)((amplitude - 1) & 7);
+			uint zoneStrengths = 0u;
+			ushort activeZones = 0;
 			for (int i = position; i < 10; i++)
 			{
-				num |= (uint)(b << 3 * i);
-				num2 |= (ushort)(1 << i);
+				zoneStrengths |= (uint)(zoneStrength << 3 * i);
+				activeZones |= (ushort)(1 << i);
 			}
-			destinationArray[destinationIndex] = 38;
-			destinationArray[destinationIndex + 1] = (byte)(num2 & 0xFF);
-			destinationArray[destinationIndex + 2] = (byte)((num2 >> 8) & 0xFF);
-			destinationArray[destinationIndex + 3] = (byte)(num & 0xFF);
-			destinationArray[destinationIndex + 4] = (byte)((num >> 8) & 0xFF);
-			destinationArray[destinationIndex + 5] = (byte)((num >> 16) & 0xFF);
-			destinationArray[destinationIndex + 6] = (byte)((num >> 24) & 0xFF);
+			destinationArray[destinationIndex] = (byte)TriggerEffectType.Vibration;
+			destinationArray[destinationIndex + 1] = (byte)(activeZones & 0xFF);
+			destinationArray[destinationIndex + 2] = (byte)((activeZones >> 8) & 0xFF);
+			destinationArray[destinationIndex + 3] = (byte)(zoneStrengths & 0xFF);
+			destinationArray[destinationIndex + 4] = (byte)((zoneStrengths >> 8) & 0xFF);
+			destinationArray[destinationIndex + 5] = (byte)((zoneStrengths >> 16) & 0xFF);
+			destinationArray[destinationIndex + 6] = (byte)((zoneStrengths >> 24) & 0xFF);
 			destinationArray[destinationIndex + 7] = 0;
 			destinationArray[destinationIndex + 8] = 0;
 			// The frequency sits in the second-to-last byte.
@@ -159,27 +159,27 @@ public static class TriggerEffectGenerator
 			return false;
 		}
 		// All zeros writes Off.
-		if (strength.Any((byte dr) => dr > 0))
+		if (strength.Any((byte value) => value > 0))
 		{
-			uint num = 0u;
-			ushort num2 = 0;
+			uint zoneStrengths = 0u;
+			ushort activeZones = 0;
 			for (int i = 0; i < 10; i++)
 			{
 				// A zero entry leaves its zone out of the mask rather than encoding strength 0.
 				if (strength[i] > 0)
 				{
-					byte b = (byte)((strength[i] - 1) & 7);
-					num |= (uint)(b << 3 * i);
-					num2 |= (ushort)(1 << i);
+					byte zoneStrength = (byte)((strength[i] - 1) & 7);
+					zoneStrengths |= (uint)(zoneStrength << 3 * i);
+					activeZones |= (ushort)(1 << i);
 				}
 			}
-			destinationArray[destinationIndex] = 33;
-			destinationArray[destinationIndex + 1] = (byte)(num2 & 0xFF);
-			destinationArray[destinationIndex + 2] = (byte)((num2 >> 8) & 0xFF);
-			destinationArray[destinationIndex + 3] = (byte)(num & 0xFF);
-			destinationArray[destinationIndex + 4] = (byte)((num >> 8) & 0xFF);
-			destinationArray[destinationIndex + 5] = (byte)((num >> 16) & 0xFF);
-			destinationArray[destinationIndex + 6] = (byte)((num >> 24) & 0xFF);
+			destinationArray[destinationIndex] = (byte)TriggerEffectType.Feedback;
+			destinationArray[destinationIndex + 1] = (byte)(activeZones & 0xFF);
+			destinationArray[destinationIndex + 2] = (byte)((activeZones >> 8) & 0xFF);
+			destinationArray[destinationIndex + 3] = (byte)(zoneStrengths & 0xFF);
+			destinationArray[destinationIndex + 4] = (byte)((zoneStrengths >> 8) & 0xFF);
+			destinationArray[destinationIndex + 5] = (byte)((zoneStrengths >> 16) & 0xFF);
+			destinationArray[destinationIndex + 6] = (byte)((zoneStrengths >> 24) & 0xFF);
 			destinationArray[destinationIndex + 7] = 0;
 			destinationArray[destinationIndex + 8] = 0;
 			destinationArray[destinationIndex + 9] = 0;
@@ -220,24 +220,24 @@ public static class TriggerEffectGenerator
 		{
 			return false;
 		}
-		byte[] array = new byte[10];
+		byte[] strengths = new byte[10];
 		// The slope is float strength per position. For example, 1 at position 0 to 8 at position
 		// 7 is a slope of 1.
-		float num = (float)(endStrength - startStrength) / ((float)endPosition - (float)startPosition);
+		float slope = (float)(endStrength - startStrength) / (endPosition - startPosition);
 		// Positions below startPosition stay 0, so they are left unset.
 		for (int i = startPosition; i < 10; i++)
 		{
 			if (i <= endPosition)
 			{
 				// Midpoints round to even.
-				array[i] = (byte)Math.Round((float)startStrength + num * ((float)i - (float)startPosition));
+				strengths[i] = (byte)Math.Round(startStrength + slope * (i - startPosition));
 			}
 			else
 			{
-				array[i] = endStrength;
+				strengths[i] = endStrength;
 			}
 		}
-		return TriggerEffectGenerator.MultiplePositionFeedback(destinationArray, destinationIndex, array);
+		return TriggerEffectGenerator.MultiplePositionFeedback(destinationArray, destinationIndex, strengths);
 	}
 
 	public static bool MultiplePositionVibration(byte[] destinationArray, int destinationIndex, byte frequency, byte[] amplitude)
@@ -247,26 +247,26 @@ public static class TriggerEffectGenerator
 			return false;
 		}
 		// A zero frequency or all-zero amplitudes writes Off.
-		if (frequency > 0 && amplitude.Any((byte dr) => dr > 0))
+		if (frequency > 0 && amplitude.Any((byte value) => value > 0))
 		{
-			uint num = 0u;
-			ushort num2 = 0;
+			uint zoneStrengths = 0u;
+			ushort activeZones = 0;
 			for (int i = 0; i < 10; i++)
 			{
 				if (amplitude[i] > 0)
 				{
-					byte b = (byte)((amplitude[i] - 1) & 7);
-					num |= (uint)(b << 3 * i);
-					num2 |= (ushort)(1 << i);
+					byte zoneStrength = (byte)((amplitude[i] - 1) & 7);
+					zoneStrengths |= (uint)(zoneStrength << 3 * i);
+					activeZones |= (ushort)(1 << i);
 				}
 			}
-			destinationArray[destinationIndex] = 38;
-			destinationArray[destinationIndex + 1] = (byte)(num2 & 0xFF);
-			destinationArray[destinationIndex + 2] = (byte)((num2 >> 8) & 0xFF);
-			destinationArray[destinationIndex + 3] = (byte)(num & 0xFF);
-			destinationArray[destinationIndex + 4] = (byte)((num >> 8) & 0xFF);
-			destinationArray[destinationIndex + 5] = (byte)((num >> 16) & 0xFF);
-			destinationArray[destinationIndex + 6] = (byte)((num >> 24) & 0xFF);
+			destinationArray[destinationIndex] = (byte)TriggerEffectType.Vibration;
+			destinationArray[destinationIndex + 1] = (byte)(activeZones & 0xFF);
+			destinationArray[destinationIndex + 2] = (byte)((activeZones >> 8) & 0xFF);
+			destinationArray[destinationIndex + 3] = (byte)(zoneStrengths & 0xFF);
+			destinationArray[destinationIndex + 4] = (byte)((zoneStrengths >> 8) & 0xFF);
+			destinationArray[destinationIndex + 5] = (byte)((zoneStrengths >> 16) & 0xFF);
+			destinationArray[destinationIndex + 6] = (byte)((zoneStrengths >> 24) & 0xFF);
 			destinationArray[destinationIndex + 7] = 0;
 			destinationArray[destinationIndex + 8] = 0;
 			destinationArray[destinationIndex + 9] = frequency;
