@@ -243,7 +243,7 @@ namespace DualSenseHaptics.Core
             // checked.
             if (report == null || report.Length < BtSize) return false;
             uint crc = Crc32.ComputeSeeded(BtCrcSeed, report, 0, BtCrcOffset);
-            uint stored = (uint)report[BtCrcOffset] | ((uint)report[75] << 8) | ((uint)report[76] << 16) | ((uint)report[77] << 24);
+            uint stored = (uint)report[BtCrcOffset] | ((uint)report[BtCrcOffset + 1] << 8) | ((uint)report[BtCrcOffset + 2] << 16) | ((uint)report[BtCrcOffset + 3] << 24);
             return crc == stored;
         }
 

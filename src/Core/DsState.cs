@@ -71,9 +71,9 @@ namespace DualSenseHaptics.Core
         /// <summary>True when both trigger motors are in the off mode.</summary>
         public bool TriggersAreOff
         {
-            // Checks only the mode byte of each block; 5 is the first byte
-            // TriggerEffectGenerator.Off writes here.
-            get { return RightTrigger[0] == 5 && LeftTrigger[0] == 5; }
+            // Checks only the mode byte of each block, the first byte TriggerEffectGenerator.Off
+            // writes.
+            get { return RightTrigger[0] == (byte)TriggerEffectType.Off && LeftTrigger[0] == (byte)TriggerEffectType.Off; }
         }
 
         public void CopyFrom(DsState other)

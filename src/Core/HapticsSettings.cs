@@ -14,7 +14,7 @@ public sealed class HapticsSettings
     /// Indexed by the HapticCategory value; a category beyond 14 would throw
     /// IndexOutOfRangeException.
     /// </summary>
-    private readonly bool[] _categories = new bool[15];
+    private readonly bool[] _categories = new bool[HapticEventMap.CategoryCount];
 
     public HapticsSettings()
     {

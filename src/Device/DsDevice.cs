@@ -42,7 +42,7 @@ namespace DualSenseHaptics.Device
         /// <summary>
         /// Matches HidoCommand.MaxPayload so any OutSize the builder accepts fits.
         /// </summary>
-        private readonly byte[] _buffer = new byte[1024];
+        private readonly byte[] _buffer = new byte[HidoCommand.MaxPayload];
         private readonly DsState _scratch = new DsState();
         private readonly SendScheduler _scheduler = new SendScheduler();
 

@@ -22,10 +22,10 @@ namespace DualSenseHaptics.Core.Imu
 
             // About 1 g showing on the gyro slots while the accel slots are quiet means the two
             // sensor blocks are swapped. 8192 counts is taken as 1 g.
-            if (Math.Abs(gyro - 8192f) <= GravityTolerance && accel < GravityTolerance) return LayoutVerdict.Mismatch;
+            if (Math.Abs(gyro - BiasCalibrator.OneG) <= GravityTolerance && accel < GravityTolerance) return LayoutVerdict.Mismatch;
             // The expected layout: gravity on accel and the gyro near still. Anything else stays
             // Unknown, not Ok.
-            if (Math.Abs(accel - 8192f) <= GravityTolerance && gyro < GravityTolerance) return LayoutVerdict.Ok;
+            if (Math.Abs(accel - BiasCalibrator.OneG) <= GravityTolerance && gyro < GravityTolerance) return LayoutVerdict.Ok;
             return LayoutVerdict.Unknown;
         }
     }
