@@ -283,7 +283,7 @@ internal sealed class HapticsRunner : MonoBehaviour
                 _backend.ForceResend();
                 if (!sent && blocking)
                     Log.Warn("[DualSenseHaptics] " + _backend.Name
-                             + ": reset on " + why + " rejected " + 10
+                             + ": reset on " + why + " rejected " + DsDevice.BlockingAttempts
                              + " times; triggers may stay stiff until the pad is replugged"
                              + " (or run tools/hidtest/ds_report.py --off).");
             }
@@ -335,7 +335,7 @@ internal sealed class HapticsRunner : MonoBehaviour
 
     void SelectBackend(bool deviceChanged, float now)
     {
-        bool stable = now - _seenPadSince >= 2f;
+        bool stable = now - _seenPadSince >= DeviceSelector.SwitchDebounceSeconds;
         var chosen = DeviceSelector.Select(_cfg, _backend, _seenPad, stable);
         // Reference comparison: Select may return the same backend instance, and only a different
         // one is released and swapped in.
@@ -370,7 +370,7 @@ internal sealed class HapticsRunner : MonoBehaviour
         }
         if (SteamInputAdvisor.ShouldShowHint(inv))
         {
-            Log.WarnOnce("hint.log", "[DualSenseHaptics] Disable Steam Input for LC to get adaptive triggers and lightbar (Steam > Lethal Company > Properties > Controller > Disable Steam Input). With Steam Input on, the game gets Steam's virtual pad (rumble only), and Steam may also overwrite the DualSense's lightbar and rumble.");
+            Log.WarnOnce("hint.log", "[DualSenseHaptics] " + SteamInputAdvisor.LogHint);
             // The log warning is written once regardless; the HUD tip follows the config switch.
             if (_cfg.ShowSteamInputHint.Value) _hintPending = true;
         }
@@ -389,15 +389,13 @@ internal sealed class HapticsRunner : MonoBehaviour
         var hud = HUDManager.Instance;
         if (hud == null) return;   // not shown yet: retry, briefly
 
-        hud.DisplayTip("DualSenseHaptics",
-            "DualSense owners: disable Steam Input for Lethal Company (Steam > Properties > Controller) to get adaptive triggers and lightbar. Rumble works either way.",
-            false, false, "LC_Tip1");
+        hud.DisplayTip(SteamInputAdvisor.HintHeader, SteamInputAdvisor.HintBody, false, false, "LC_Tip1");
         var header = hud.tipsPanelHeader;
         var body = hud.tipsPanelBody;
         // DisplayTip can return without showing anything, so the panel text is compared to confirm
         // the tip really landed before marking it shown.
-        if (header == null || body == null || header.text != "DualSenseHaptics"
-            || body.text != "DualSense owners: disable Steam Input for Lethal Company (Steam > Properties > Controller) to get adaptive triggers and lightbar. Rumble works either way.")
+        if (header == null || body == null || header.text != SteamInputAdvisor.HintHeader
+            || body.text != SteamInputAdvisor.HintBody)
             return;   // DisplayTip no-op'd (tips not ready): retry, briefly
 
         _hintPending = false;
