@@ -58,7 +58,7 @@ static class BindingProbe
                 var map = a.actionMap?.name;
                 // Only action maps whose name starts with the BetterVehicleControls id are read,
                 // case-insensitively; every other enabled action is skipped.
-                if (map == null || !map.StartsWith("uk.1a3.bettervehiclecontrols", StringComparison.OrdinalIgnoreCase)) continue;
+                if (map == null || !map.StartsWith(CruiserTriggerPolicy.BvcActionMapPrefix, StringComparison.OrdinalIgnoreCase)) continue;
                 foreach (var b in a.bindings)
                     if (!b.isComposite)
                         actions.Add((map, a.name, b.effectivePath));
@@ -80,7 +80,7 @@ static class BindingProbe
     {
         // Plugin registry lookup by the same id as the action-map prefix; any failure counts as
         // not loaded.
-        try { return BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("uk.1a3.bettervehiclecontrols"); }
+        try { return BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(CruiserTriggerPolicy.BvcGuid); }
         catch (Exception) { return false; }
     }
 

@@ -9,8 +9,8 @@ using Lc.Common;
 
 namespace DualSenseHaptics
 {
-    [BepInPlugin("dev.valronex.DualSenseHaptics", "DualSenseHaptics", "0.2.3")]
-    [BepInDependency("com.rune580.LethalCompanyInputUtils",
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
+    [BepInDependency(GyroButtonsFactory.InputUtilsGuid,
         BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("ainavt.lc.lethalconfig",
         BepInDependency.DependencyFlags.SoftDependency)]
@@ -38,7 +38,7 @@ namespace DualSenseHaptics
                 // Taken once at startup. A later change to "Debug log" does not reach
                 // Log.DebugEnabled from here.
                 Log.DebugEnabled = cfg.DebugLog.Value;
-                _harmony = new Harmony("dev.valronex.DualSenseHaptics");
+                _harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
                 // The gyro patches get a Harmony instance of their own, so they can be told apart
                 // from the core hooks by id and handled separately.
                 _gyroHarmony = new Harmony(GyroHarmonyId);
@@ -54,7 +54,7 @@ namespace DualSenseHaptics
             // Patching runs after the guarded block, so it only happens once the config and runner
             // exist. A patch failure inside it is logged per class and never disables startup.
             PatchClasses(cfg, _harmony, _gyroHarmony);
-            Log.Info("DualSenseHaptics 0.2.3"
+            Log.Info(MyPluginInfo.PLUGIN_NAME + " " + MyPluginInfo.PLUGIN_VERSION
                 + " loaded (backend chosen when a gamepad is seen)");
         }
 

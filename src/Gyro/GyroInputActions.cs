@@ -9,7 +9,7 @@ namespace DualSenseHaptics.Gyro
 /// </summary>
 internal sealed class GyroInputActions : LcInputActions
 {
-    [InputAction("", Name = "Gyro (hold / toggle)", GamepadPath = "<DualSenseGamepadHID>/touchpadButton")]
+    [InputAction("", Name = "Gyro (hold / toggle)", GamepadPath = GyroConfig.DefaultButtonPath)]
     public InputAction Gyro { get; set; }
 
     [InputAction("", Name = "Calibrate gyro", GamepadPath = "")]
