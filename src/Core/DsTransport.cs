@@ -1,10 +1,3 @@
-using DualSenseHaptics.Core.Imu;
-using UnityEngine;
-using UnityEngine.InputSystem.DualShock;
-using UnityEngine.InputSystem.LowLevel;
-using UnityEngine.InputSystem.Utilities;
-using UnityEngine.InputSystem.XInput;
-
 namespace DualSenseHaptics.Core
 {
     /// <summary>

@@ -1,5 +1,3 @@
-using DualSenseHaptics.Core.Imu;
-
 namespace DualSenseHaptics.Core
 {
     /// <summary>
