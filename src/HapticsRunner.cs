@@ -162,7 +162,7 @@ internal sealed class HapticsRunner : MonoBehaviour
         if (!_inputs.InGame && _wasInGame) Snapshots.Clear();
         _wasInGame = _inputs.InGame;
 
-        bool dev = _cfg.DebugLog.Value;
+        bool debugLog = _cfg.DebugLog.Value;
 
         if (_inputs.Cruiser.InControl && !_cruiserEvaluated)
             EvaluateCruiserTriggers();
@@ -177,7 +177,7 @@ internal sealed class HapticsRunner : MonoBehaviour
             && now - _inGameSince > 8f && now >= _nextHintTry)
             ShowHint(now);
 
-        if (dev && now >= _nextTuneLog) LogTuning(now);
+        if (debugLog && now >= _nextTuneLog) LogTuning(now);
     }
 
     GyroLedRequest UpdateGyro(float now)

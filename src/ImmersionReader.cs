@@ -62,9 +62,9 @@ internal static class ImmersionReader
         if (sm != null)
         {
             g.HeartbeatTimer = sm.heartbeatTimer;
-            var bed = sm.heartbeatSFX;
-            g.HeartbeatPlaying = bed != null && bed.isPlaying;
-            g.HeartbeatVolume = bed != null ? bed.volume : 0f;
+            var heartbeat = sm.heartbeatSFX;
+            g.HeartbeatPlaying = heartbeat != null && heartbeat.isPlaying;
+            g.HeartbeatVolume = heartbeat != null ? heartbeat.volume : 0f;
             g.EarsRingingTimer = sm.earsRingingTimer;
         }
         else

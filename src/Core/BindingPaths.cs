@@ -12,14 +12,13 @@ namespace DualSenseHaptics.Core
         public static TriggerSide? TriggerSideOf(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
-            string p = path;
             // Any Not-Bound marker anywhere in the path means unbound, whatever control follows
             // it.
-            if (p.IndexOf("Not-Bound", StringComparison.OrdinalIgnoreCase) >= 0) return null;
-            int slash = p.LastIndexOf('/');
+            if (path.IndexOf("Not-Bound", StringComparison.OrdinalIgnoreCase) >= 0) return null;
+            int slash = path.LastIndexOf('/');
             // Only the last path segment is checked, so the device prefix is ignored. StartsWith
             // also accepts longer control names that begin with the trigger name.
-            string control = slash >= 0 ? p.Substring(slash + 1) : p;
+            string control = slash >= 0 ? path.Substring(slash + 1) : path;
             if (control.StartsWith("rightTrigger", StringComparison.OrdinalIgnoreCase))
                 return TriggerSide.Right;
             if (control.StartsWith("leftTrigger", StringComparison.OrdinalIgnoreCase))

@@ -52,7 +52,7 @@ public sealed class RumbleMixer
             for (int i = 0; i < _voices.Count; i++)
             {
                 Voice v = _voices[i];
-                float left = v.Env.Duration - _voices[i].Age;
+                float left = v.Env.Duration - v.Age;
                 if (left < worstLeft) { worstLeft = left; worst = i; }
             }
             _voices.RemoveAt(worst);

@@ -204,22 +204,21 @@ internal sealed class GyroController
 
     private void SelectDevice(IHapticsBackend backend)
     {
-        DualSenseGamepadHID d = null;
+        DualSenseGamepadHID selected = null;
         if (backend != null)
         {
-            d = backend.Device as DualSenseGamepadHID;
+            selected = backend.Device as DualSenseGamepadHID;
             // A backend device that has been removed from the Input System is ignored in favour of
             // a fresh scan.
-            if (d == null || !d.added)
+            if (selected == null || !selected.added)
             {
-                d = null;
+                selected = null;
             }
         }
-        if (d == null)
+        if (selected == null)
         {
-            d = DeviceSelector.FirstDualSense();
+            selected = DeviceSelector.FirstDualSense();
         }
-        DualSenseGamepadHID selected = d;
 
         var current = GyroState.Device;
         // Unchanged selection returns early so the pipeline, its bias and its counters survive the

@@ -75,7 +75,7 @@ internal static class ImuTap
         }
         // With the prefixes installed every report already went through CaptureRaw; handling it
         // here too would feed each sample twice.
-        if (ImuPatches.UsingOnEventFallback == false)
+        if (!ImuPatches.UsingOnEventFallback)
         {
             return;
         }
