@@ -3,7 +3,7 @@ using DualSenseHaptics.Core.ThirdParty;
 namespace DualSenseHaptics.Core;
 
 /// <summary>
-/// Cruiser adaptive triggers: the left trigger is the gas, the right one the brake.
+/// Cruiser adaptive triggers: one trigger is the gas, the other the brake (the sides come with the blocks).
 /// Stateful: the gas level and the brake amplitude only move on meaningful steps
 /// (see <see cref="Step"/>).
 /// </summary>
@@ -68,7 +68,7 @@ public sealed class CruiserTriggerProfile
 
         float rpm = Rgb.Clamp01(c.Rpm01);
 
-        // Gas. Left trigger. Resistance grows through the rev range.
+        // Gas. Resistance grows through the rev range.
         if (c.Speed < IdleSpeed && !c.GasPressed)
         {
             // Standing still with the gas released: a faint idle buzz.
@@ -89,7 +89,7 @@ public sealed class CruiserTriggerProfile
                 TriggerProfiles.Off(gasBlock);
         }
 
-        // Brake. Right trigger: a hard brake at speed vibrates, stronger with speed; otherwise
+        // Brake: a hard brake at speed vibrates, stronger with speed; otherwise
         // a resting wall late in the pull.
         if (c.BrakePressed && c.Speed > HardBrakeSpeed)
         {

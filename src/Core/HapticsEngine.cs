@@ -139,7 +139,7 @@ public sealed class HapticsEngine
         return true;
     }
 
-    /// <summary>Start (or stop, with <see cref="ShakeKind.None"/>) a screen shake pattern.</summary>
+    /// <summary>Start a screen shake pattern; <see cref="StopShake"/> stops it.</summary>
     /// <remarks>
     /// The constant tier is time-boxed in <see cref="Tick"/> to <see cref="ShakeConstantTimeout"/>,
     /// refreshed on every call, so a dropped <see cref="StopShake"/> can never keep the motors running.
@@ -342,7 +342,7 @@ public sealed class HapticsEngine
     }
 
     /// <summary>
-    /// Compute this frame's <see cref="DsState.Triggers"/>.
+    /// Compute this frame's <see cref="DsState.RightTrigger"/> and <see cref="DsState.LeftTrigger"/>.
     /// </summary>
     /// <remarks>
     /// After death or while silent both triggers are released (<see cref="DsState.SetTriggersOff"/>)

@@ -17,7 +17,7 @@ public enum SendReason
 }
 
 /// <summary>
-/// When to call PadDriver.Send: first send, force (device change, profile apply),
+/// When to call DsDevice.Send: first send, force (device change, profile apply),
 /// retry after a failure, actuator change, light change, keepalive, and a back-off after
 /// repeated failures.
 ///
